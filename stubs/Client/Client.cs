@@ -10,7 +10,7 @@ using System.Text;
 
 namespace Client
 {
-    static class Client
+    public static class Client
     {
         static FileStream lineIn, lineOut;   // two streams: Mono's FileStream mixes reads into its writes on a terminal
 
@@ -55,14 +55,14 @@ namespace Client
         }
 
         // opcode, length of the whole packet (2 bytes), then the rest
-        static byte[] Packet(byte opcode, params byte[][] rest)
+        public static byte[] Packet(byte opcode, params byte[][] rest)
         {
             byte[] body = Concat(rest);
             return Concat(new byte[] { opcode }, BitConverter.GetBytes((short)(3 + body.Length)), body);
         }
 
         // header id, length of the whole header (2 bytes), then its bytes
-        static byte[] Header(byte id, byte[] value)
+        public static byte[] Header(byte id, byte[] value)
         {
             return Concat(new byte[] { id }, BitConverter.GetBytes((short)(3 + value.Length)), value);
         }

@@ -2,7 +2,7 @@
 // and writes serial ports but never raises SerialPort.DataReceived. This launcher runs the
 // program through its own entry point and, on one worker thread, raises DataReceived for the
 // program's open ports whenever bytes wait and no earlier handler is still running.
-// Use: mono Launcher.exe [path of FileTranServer.exe]
+// Use: mono Launcher.exe <path of FileTranServer.exe>
 using System;
 using System.IO.Ports;
 using System.Linq;
@@ -17,7 +17,7 @@ namespace Launcher
         [STAThread]
         static void Main(string[] args)
         {
-            Assembly program = Assembly.LoadFrom(args.Length > 0 ? args[0] : "FileTranServer.exe");
+            Assembly program = Assembly.LoadFrom(args[0]);
             new Thread(RaiseDataReceived) { IsBackground = true }.Start();
             program.EntryPoint.Invoke(null, null);
         }
@@ -33,7 +33,7 @@ namespace Launcher
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { SerialData.Chars }, null);
             while (true)
             {
-                foreach (SerialPort port in OpenPorts())
+                foreach (SerialPort port in Ports())
                 {
                     if (port.IsOpen && port.BytesToRead > 0)
                         onDataReceived.Invoke(port, new object[] { chars });
@@ -42,7 +42,8 @@ namespace Launcher
             }
         }
 
-        static SerialPort[] OpenPorts()
+        // the serial ports that the program's open windows hold
+        static SerialPort[] Ports()
         {
             Form[] forms;
             try
@@ -56,7 +57,7 @@ namespace Launcher
             return forms.SelectMany(form => form.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
                 .Where(field => field.FieldType == typeof(SerialPort))
                 .Select(field => (SerialPort)field.GetValue(form)))
-                .Where(port => port != null && port.IsOpen).ToArray();
+                .Where(port => port != null).ToArray();
         }
     }
 }
