@@ -293,7 +293,7 @@ namespace FileTranServer
                     serialPort2.Write(bufferResponse, 0, serverSerial.connLength);
                
                     transfering = true;
-                    disconnected = true;
+                    disconnected = false;
                     //delegat, da cita sa boja forma.
                     LabelWrite pp = new LabelWrite(this.LabelMes);
                     this.Invoke(pp, new object[] { "<<Respond to connect packet 80. Response A0 - success. Transfering=true " + bufferResponse.Length});
