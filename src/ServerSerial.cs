@@ -211,7 +211,7 @@ namespace FileTranServer
                         keepLb = new byte[4];           //za duzinu se koriste 4 bajta
                         in1 = 0;
                         while (in1 < 4) { keepLb.SetValue(bufferTot.GetValue(ip + 1), in1); in1++; ip++; }
-                        _fileLenToRead = BitConverter.ToInt16(keepLb, 0);   //duzina fajla u bajtovima
+                        _fileLenToRead = BitConverter.ToInt32(keepLb, 0);   //duzina fajla u bajtovima
                     }
                     if (bufferTot[ip] == obex_name)      //2 bajta za ime, 1 bajt 01
                     {
