@@ -222,6 +222,7 @@ namespace FileTranServer
                             packetLenToRead = 0;
                             return false;
                         }
+                        ip += BitConverter.ToInt16(bufferTot, ip + 1) - 1;   //preskocimo zaglavlje imena
                     }
                     if (bufferTot[ip] == obex_body || bufferTot[ip] == obex_end_body)
                     {
