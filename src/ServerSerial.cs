@@ -143,6 +143,7 @@ namespace FileTranServer
             if (file != null) { file.Close(); file.Dispose(); } 
             file = null;
             fileName = null;
+            _streamRead = 0;
             return memstrm.ToArray();
         }
         
