@@ -323,7 +323,7 @@ namespace FileTranServer
                 {
                     ndRead = baseStream.Read(bufferTot, 0, bufferTot.Length);
                     ll1 += ndRead;
-                    if(bufferTot[ndRead]==obex_body)
+                    if(ndRead > packetLenToRead && bufferTot[ndRead - 1]==obex_body)
                         ndRead--;
                     System.IO.MemoryStream ms = new System.IO.MemoryStream();
                     ms.Write(bufferTot, 0, ndRead);

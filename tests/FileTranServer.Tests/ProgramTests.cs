@@ -95,6 +95,24 @@ namespace FileTranServer.Tests
             Assert.Equal(note, File.ReadAllBytes(Path.Combine(program.Folder, "note.txt")));
             Assert.Contains("A0070010000004", Get<TextBox>("monitor").Text);
             Assert.True(File.Exists(Path.Combine(program.Folder, @"C:\mybytelog.txt")));
+
+            // a put that comes in two reads, as on a slow line, named with a folder: it arrives whole, in the working folder
+            byte[] letters = Enumerable.Repeat((byte)'H', 900).ToArray();
+            byte[] put = Client.Client.Packet(0x82, Client.Client.Header(0x01, Encoding.Unicode.GetBytes("../letters.txt\0")),
+                new byte[] { 0xC3 }, BitConverter.GetBytes(letters.Length), Client.Client.Header(0x49, letters));
+            using (SerialPort client = OpenClientEnd())
+            {
+                Write(client, Client.Client.Packet(0x80, new byte[] { 0x10, 0x00, 0x00, 0x04 }));
+                Read(client, 7);
+                client.Write(put, 0, 500);
+                Thread.Sleep(500);
+                client.Write(put, 500, put.Length - 500);
+                Assert.Equal(new byte[] { 0xA0, 0x03, 0x00 }, Read(client, 3));
+                Write(client, Client.Client.Packet(0x81));
+                Read(client, 6);
+                WaitDisconnected();
+            }
+            Assert.Equal(letters, File.ReadAllBytes(Path.Combine(program.Folder, "letters.txt")));
         }
 
         [Fact]
