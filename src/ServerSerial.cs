@@ -279,7 +279,7 @@ namespace FileTranServer
         {
                         try
                         {
-                            string fn = fileName.Trim();
+                            string fn = System.IO.Path.GetFileName(fileName.Trim());
                             System.IO.FileInfo fInfo = new System.IO.FileInfo(fn);
                             if (!fInfo.Exists)
                             {

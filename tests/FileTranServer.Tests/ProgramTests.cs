@@ -119,9 +119,10 @@ namespace FileTranServer.Tests
         public void RefusesANameItCannotCreateOrThatChanges()
         {
             Listen();
+            Directory.CreateDirectory(Path.Combine(program.Folder, "a-folder"));
             using (SerialPort client = OpenClientEnd())
             {
-                foreach (string[] names in new[] { new[] { "no-such-folder/a.txt" }, new[] { "a.txt", "b.txt" } })
+                foreach (string[] names in new[] { new[] { "a-folder" }, new[] { "a.txt", "b.txt" } })
                 {
                     Write(client, Client.Client.Packet(0x80, new byte[] { 0x10, 0x00, 0x00, 0x04 }));
                     Read(client, 7);
