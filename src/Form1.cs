@@ -194,7 +194,7 @@ namespace FileTranServer
             this.Controls.Add(this.label1);
             this.Name = "Form1";
             this.Text = "File Transfer Serial Server";
-            this.Load += new System.EventHandler(this.Form2_Load);
+            this.Load += new System.EventHandler(this.Form1_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
 
@@ -235,7 +235,7 @@ namespace FileTranServer
             
         }
 
-        private void Form2_Load(object sender, EventArgs e)
+        private void Form1_Load(object sender, EventArgs e)
         {
             string[] portNames = System.IO.Ports.SerialPort.GetPortNames();
             foreach (string port in portNames)
