@@ -299,17 +299,8 @@ namespace FileTranServer
             int in1 = 0;
             while (in1 < 2) { keepLb.SetValue(bufferTot.GetValue(iip + 1), in1); in1++; iip++; } //prebacimo 2 bajta za duzinu u niz horuza konverziju za duzinu
             int bodyNameLenToRead = BitConverter.ToInt16(keepLb, 0) - 1;  //duzina tela u bajtovima
-            int bodyLenToRead = bodyNameLenToRead - 2;
             int packetLenTR = packetLenToRead - bodyNameLenToRead;
 
-            System.IO.MemoryStream ms1 = new System.IO.MemoryStream();
-            System.IO.BinaryWriter bw = new System.IO.BinaryWriter(ms1);
-
-            bw.Write(bufferTot, iip + 1, ndRead - iip - 1);
-            ms1.Position = 0;
-            System.IO.StreamReader streamr = new System.IO.StreamReader(ms1,System.Text.Encoding.ASCII);
-            string stringtemp = streamr.ReadToEnd();
-            byte[] rr = System.Text.Encoding.ASCII.GetBytes(stringtemp);
                 file.Write(bufferTot, iip + 1, ndRead - iip - 1);
                  _streamRead += ndRead - iip - 1;
             if (bufferTot[ndRead - packetLenTR]== obex_body)
@@ -325,11 +316,6 @@ namespace FileTranServer
                     ll1 += ndRead;
                     if(ndRead > packetLenToRead && bufferTot[ndRead - 1]==obex_body)
                         ndRead--;
-                    System.IO.MemoryStream ms = new System.IO.MemoryStream();
-                    ms.Write(bufferTot, 0, ndRead);
-                    ms.Position = 0;
-                    System.IO.StreamReader streamr1 = new System.IO.StreamReader(ms, System.Text.Encoding.UTF8);
-                    byte[] rr1 = System.Text.Encoding.UTF8.GetBytes(streamr1.ReadToEnd());
                     file.Write(bufferTot, 0, ndRead);
                     _streamRead += ndRead;
 
