@@ -15,7 +15,7 @@ namespace FileTranServer
         int _chunkReadFile = 0;
         int _streamRead = 0;
         string error = null;
-        int buffersize = 1024, ll1 = 0;
+        int buffersize = 1024, bytesReadTotal = 0;
         Int16 mPacketSize = 1024;   //velicina prihvatnog buffera servera. Smesta se u connect respons poruku.
         public string Mes() 
         {
@@ -305,7 +305,7 @@ namespace FileTranServer
                  _streamRead += ndRead - iip - 1;
             if (bufferTot[ndRead - packetLenTR]== obex_body)
                 packetLenTR++;
-            ll1 += ndRead;
+            bytesReadTotal += ndRead;
             packetLenToRead -= ndRead;
             
             while (packetLenToRead > 0)
@@ -313,7 +313,7 @@ namespace FileTranServer
                 while (serialPort2.BytesToRead > 0)
                 {
                     ndRead = baseStream.Read(bufferTot, 0, bufferTot.Length);
-                    ll1 += ndRead;
+                    bytesReadTotal += ndRead;
                     if(ndRead > packetLenToRead && bufferTot[ndRead - 1]==obex_body)
                         ndRead--;
                     file.Write(bufferTot, 0, ndRead);
