@@ -202,7 +202,7 @@ namespace FileTranServer
        {
             byte[] keepLb = new byte[2];       //servisna promenljiva, sluze za pomeranje indeksa za podatak velicine 2 bajta
             int in1=0;
-            while (in1 < 2) { keepLb.SetValue(bufferTot.GetValue(in1 + 1), in1); in1++;} //prebacimo 2 bajta za duzinu u niz horuza konverziju za duzinu
+            while (in1 < 2) { keepLb[in1] = bufferTot[in1 + 1]; in1++;} //prebacimo 2 bajta za duzinu u niz horuza konverziju za duzinu
             Int16 packetLenToRead = BitConverter.ToInt16(keepLb, 0);   //duzina pakta u bajtovima
             int ip=3; 
             while (ip < ndRead)
@@ -211,7 +211,7 @@ namespace FileTranServer
                     {
                         keepLb = new byte[4];           //za duzinu se koriste 4 bajta
                         in1 = 0;
-                        while (in1 < 4) { keepLb.SetValue(bufferTot.GetValue(ip + 1), in1); in1++; ip++; }
+                        while (in1 < 4) { keepLb[in1] = bufferTot[ip + 1]; in1++; ip++; }
                         _fileLenToRead = BitConverter.ToInt32(keepLb, 0);   //duzina fajla u bajtovima
                     }
                     if (bufferTot[ip] == obex_name)      //2 bajta za ime, 1 bajt 01
@@ -243,14 +243,14 @@ namespace FileTranServer
             string nameTmp = null;
             byte[] keepLb = new byte[2];       //servisna promenljiva, sluze za pomeranje indeksa za podatak velicine 2 bajta
             int in1 = 0;
-            while (in1 < 2) { keepLb.SetValue(bufferTot.GetValue(iip + 1), in1); in1++; iip++; } //prebacimo 2 bajta za duzinu u niz horuza konverziju za duzinu
+            while (in1 < 2) { keepLb[in1] = bufferTot[iip + 1]; in1++; iip++; } //prebacimo 2 bajta za duzinu u niz horuza konverziju za duzinu
             int nameLenToRead = BitConverter.ToInt16(keepLb, 0)-6;                                  //duzina imena u bajtovima
             byte[] bName = new byte[nameLenToRead];                                       //tu sa smestati ime fajla iz paketa             
             in1 = 0; 
             int iindexName = 0;
             while (in1 < nameLenToRead)
             {
-                bName.SetValue(bufferTot.GetValue(iip + 1), iindexName);                       //u petlji se smesta ime u niz od 2 bajta
+                bName[iindexName] = bufferTot[iip + 1];                       //u petlji se smesta ime u niz od 2 bajta
                 in1 += 2;
                 iindexName = in1 / 2;
                 iip += 2;
@@ -297,7 +297,7 @@ namespace FileTranServer
         {
             byte[] keepLb = new byte[2];       //servisna promenljiva, sluze za pomeranje indeksa za podatak velicine 2 bajta
             int in1 = 0;
-            while (in1 < 2) { keepLb.SetValue(bufferTot.GetValue(iip + 1), in1); in1++; iip++; } //prebacimo 2 bajta za duzinu u niz horuza konverziju za duzinu
+            while (in1 < 2) { keepLb[in1] = bufferTot[iip + 1]; in1++; iip++; } //prebacimo 2 bajta za duzinu u niz horuza konverziju za duzinu
             int bodyNameLenToRead = BitConverter.ToInt16(keepLb, 0) - 1;  //duzina tela u bajtovima
             int packetLenTR = packetLenToRead - bodyNameLenToRead;
 
