@@ -240,7 +240,7 @@ namespace FileTranServer
             string[] portNames = System.IO.Ports.SerialPort.GetPortNames();
             foreach (string port in portNames)
             {
-                listBox1.Items.Add(port.ToString());
+                listBox1.Items.Add(port);
             }
             flog = new System.IO.FileStream(logName, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
         }
@@ -265,7 +265,7 @@ namespace FileTranServer
                 MessageBox.Show("Cann't open serial port." + err);
                 return;
             }
-            com.Text = serialPort2.PortName.ToString();
+            com.Text = serialPort2.PortName;
             label1.Text = "Listening...";
             
         }
@@ -303,7 +303,7 @@ namespace FileTranServer
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Can not write to comm port." + ex.Message.ToString()); 
+                    MessageBox.Show("Can not write to comm port." + ex.Message); 
                 }  
                  
               }
@@ -376,7 +376,7 @@ namespace FileTranServer
              flog.Write(buffer1, 0, buffer1.Length);
              int fileRead = serverSerial.fileLenToRead;
              int reading = 0;
-             if (fileRead > 0)  reading = Convert.ToInt16(serverSerial.streamRead * 100 / fileRead);
+             if (fileRead > 0)  reading = serverSerial.streamRead * 100 / fileRead;
              progressBar1.Value = reading;
         }
         private void LogByte(byte[] bWrite, int byteLen)
@@ -384,7 +384,6 @@ namespace FileTranServer
             if (fLogByte == null)
                 fLogByte = new System.IO.FileStream(logByteFileName, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
-            byte[] buffer2= new byte[1];
             fLogByte.Write(bWrite, 0, byteLen);                
             string u = newLine+newLine;
             for (int i = 0; i < byteLen; i++)

@@ -79,7 +79,7 @@ namespace FileTranServer
             }
             catch (Exception exe)
             {
-                error = exe.Message.ToString();
+                error = exe.Message;
                 return false;
             }
         }
