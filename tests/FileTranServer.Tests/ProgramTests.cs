@@ -1,6 +1,6 @@
-// The program's jobs, tried as its user does them: Program.Main opens the real window, the
+// What the program does, tried as its user does it: Program.Main opens the real window, the
 // launcher's loop raises DataReceived, and the far end of the null-modem line of
-// stubs/serial-line.sh is the sending device. Run them with the README's test command.
+// stubs/serial-line.sh is the sending device. Run the tests with the README's test command.
 using System;
 using System.Diagnostics;
 using System.IO;
