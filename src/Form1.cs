@@ -257,8 +257,8 @@ namespace FileTranServer
                 serialPort2.Close();
             serialPort2.PortName = listBox1.SelectedItem.ToString().Trim();
             serverSerial = new ServerSerial();
-            bool o = serverSerial.OpenSerialPort(serialPort2);
-            if (!o)
+            bool opened = serverSerial.OpenSerialPort(serialPort2);
+            if (!opened)
             {
                 string err = serverSerial.ErrorMes();
                 serverSerial = null;
@@ -278,8 +278,8 @@ namespace FileTranServer
               if(!transfering)
               {
                  
-                bool tre = serverSerial.ReceiveToConnect(serialPort2);
-                if (!tre)   //when we close serial poort on other side,when disconnecting, server receives some data and enters this function
+                bool connectReceived = serverSerial.ReceiveToConnect(serialPort2);
+                if (!connectReceived)   //when we close serial poort on other side,when disconnecting, server receives some data and enters this function
                     return;  //so return
                 LabelWriteByte pp5 = new LabelWriteByte(this.LogByte);
                  this.Invoke(pp5, new object[] { serverSerial.conn, serverSerial.connLength });
@@ -434,8 +434,8 @@ namespace FileTranServer
 
             if (serialPort2.IsOpen)
                 serialPort2.Close();
-            bool f = serverSerial.OpenSerialPort(serialPort2);
-            if (!f)
+            bool opened = serverSerial.OpenSerialPort(serialPort2);
+            if (!opened)
             {
                 string err = serverSerial.ErrorMes();
                 serverSerial = null;
